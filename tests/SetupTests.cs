@@ -14,7 +14,7 @@ public class SetupTests
             "package/.local/bin/Uninstall.exe", "package/Start-LocalOCR.cmd" }, names);
         // The manifest of the package passes CheckManifest; the long path is then refused before the folder exists.
         string root = Path.Combine(Path.GetTempPath(), new string('w', 250));
-        var error = Assert.Throws<IOException>(() => setup::Setup.Install(root, false, false, p => Assert.True(false, "progress " + p)));
+        var error = Assert.Throws<IOException>(() => setup::Setup.Install(root, false, false, p => Assert.Fail("progress " + p)));
         Assert.StartsWith("Путь установки слишком длинный", error.Message);
         Assert.False(Directory.Exists(root));
     }
