@@ -4,7 +4,8 @@ public sealed class PackageFile { public string path; public string sha256; publ
 public static class PackageCommon {
   public static readonly UTF8Encoding Utf8 = new UTF8Encoding(false);
   public static JavaScriptSerializer Json() { return new JavaScriptSerializer { MaxJsonLength = 1024 * 1024 * 8 }; }
-  public static string Hash(string file) { using (FileStream f = File.OpenRead(file)) using (SHA256 s = SHA256.Create()) return BitConverter.ToString(s.ComputeHash(f)).Replace("-", "").ToLowerInvariant(); }
+  public static string Hash(string file) { using (FileStream f = File.OpenRead(file)) return Hash(f); }
+  public static string Hash(Stream stream) { using (SHA256 s = SHA256.Create()) return BitConverter.ToString(s.ComputeHash(stream)).Replace("-", "").ToLowerInvariant(); }
   /// <summary>
   /// Only these exact files and prefixes may appear in a manifest; matching is ordinal, so case
   /// must agree with the listed forms.

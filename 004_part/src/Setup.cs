@@ -1,4 +1,4 @@
-using System; using System.IO; using System.Reflection; using System.Security.Cryptography; using System.Windows.Forms;
+using System; using System.IO; using System.Reflection; using System.Windows.Forms;
 /// <summary>
 /// Setup.exe: shows SetupForm and installs the package that this program carries as embedded resources
 /// named "package/" plus the file's path, with the checks of PackageCommon, then the user integration.
@@ -8,11 +8,9 @@ public static class Setup {
   public static string IntegrationWarning = "";
   [STAThread]
   public static void Main() { Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false); Application.Run(new SetupForm()); }
-  /// <summary>The same form as PackageCommon.Hash: 64 lowercase hex digits of SHA-256.</summary>
-  static string Hash(Stream stream) { using (SHA256 s = SHA256.Create()) return BitConverter.ToString(s.ComputeHash(stream)).Replace("-", "").ToLowerInvariant(); }
   public static void Install(string root, bool shortcut, bool register, Action<int> progress) {
     Assembly self = Assembly.GetExecutingAssembly(); PackageManifest manifest = new PackageManifest(); root = Path.GetFullPath(root); IntegrationWarning = "";
-    foreach (string name in self.GetManifestResourceNames()) if (name.StartsWith(Package, StringComparison.Ordinal)) using (Stream s = self.GetManifestResourceStream(name)) manifest.files.Add(new PackageFile { path = name.Substring(Package.Length), sha256 = Hash(s), bytes = s.Length });
+    foreach (string name in self.GetManifestResourceNames()) if (name.StartsWith(Package, StringComparison.Ordinal)) using (Stream s = self.GetManifestResourceStream(name)) manifest.files.Add(new PackageFile { path = name.Substring(Package.Length), sha256 = PackageCommon.Hash(s), bytes = s.Length });
     // Both checks run before any file is written, so a bad entry or a too-long path stops the install with nothing changed.
     PackageCommon.CheckManifest(manifest); PackageCommon.ValidateExpansionPaths(root, manifest);
     for (int i = 0; i < manifest.files.Count; i++) {
