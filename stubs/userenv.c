@@ -92,10 +92,8 @@ int CreateAppContainerProfile(const uint16_t *nameText, const uint16_t *display,
     if (Path(base, NULL, "") != 0 || Path(profile, name, "") != 0 || Path(folder, name, "/AC") != 0) result = E_INVALIDARG;
     else if (MakeFolders(base) != 0) result = E_FAIL;
     else if (mkdir(profile, 0700) != 0) result = errno == EEXIST ? HRESULT_ALREADY_EXISTS : E_FAIL;
-    else {
-        if (mkdir(folder, 0700) != 0) result = E_FAIL;
-        else if (!(*sid = Sid(name))) result = E_OUTOFMEMORY;
-    }
+    else if (mkdir(folder, 0700) != 0) result = E_FAIL;
+    else if (!(*sid = Sid(name))) result = E_OUTOFMEMORY;
     free(name);
     return result;
 }
