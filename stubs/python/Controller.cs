@@ -59,8 +59,7 @@ public static class Controller {
             File.Copy(document, Path.Combine(jobPath, copy));
             job = new Dictionary<string, object> {
                 { "document", copy }, { "name", Path.GetFileName(document) }, { "page_count", 0 }, { "pages_done", 0 },
-                { "export_folder", "exports-" + Guid.NewGuid().ToString("N").Substring(0, 8) },
-                { "dpi", options.ContainsKey("--dpi") ? options["--dpi"] : "200" }, { "mode", options.ContainsKey("--mode") ? options["--mode"] : "ocr" }
+                { "export_folder", "exports-" + Guid.NewGuid().ToString("N").Substring(0, 8) }
             };
         } else {
             jobPath = Path.GetFullPath(options["--resume"]);
