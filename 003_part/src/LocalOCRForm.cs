@@ -172,7 +172,7 @@ public sealed class LocalOCRForm : Form {
     }
     /// <summary>
     /// Accepts only a drive-letter path on a fixed disk and returns it with trailing backslashes
-    /// removed, so later directory comparisons match. UNC paths, forward-slash network paths and
+    /// removed, except for a drive root, so later directory comparisons match. UNC paths, forward-slash network paths and
     /// embedded NULs are rejected before GetFullPath runs.
     /// </summary>
     private static string LocalPath(string value) {
@@ -185,9 +185,9 @@ public sealed class LocalOCRForm : Form {
             throw new IOException("Нужен обычный локальный путь.");
         if (new DriveInfo(Path.GetPathRoot(full)).DriveType != DriveType.Fixed)
             throw new IOException("Нужен локальный фиксированный диск.");
-        // Trimming turns a drive root such as C:\ into C:, which ValidJob and ValidOutput then
-        // compare as a parent directory.
-        return full.TrimEnd('\\');
+        // A drive root such as C:\ keeps its backslash: C: alone would name the drive's current
+        // folder, and Path.GetDirectoryName gives C:\ as the parent that ValidOutput compares.
+        return full.Length == 3 ? full : full.TrimEnd('\\');
     }
     /// <summary>
     /// A job path read from the session file or chosen by the user must sit directly in
