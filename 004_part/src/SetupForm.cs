@@ -27,10 +27,10 @@ Add(licenses,20,234,135,34);
 licenses.Click+=delegate{
 using(var s=Assembly.GetExecutingAssembly().GetManifestResourceStream("LocalOCR.License"))
 using(var r=new System.IO.StreamReader(s,System.Text.Encoding.UTF8)){
-var form=new Form{Text="Лицензии WelneNo",Width=850,Height=650};
+using(var form=new Form{Text="Лицензии WelneNo",Width=850,Height=650}){
 var box=new TextBox{Multiline=true,ReadOnly=true,ScrollBars=ScrollBars.Both,Dock=DockStyle.Fill,Text=r.ReadToEnd()};
 form.Controls.Add(box);form.ShowDialog(this);
-}};
+}}};
 install.Text="Установить";
 Add(install,500,234,160,34);
 install.Click+=async delegate{
