@@ -172,8 +172,8 @@ public sealed class LocalOCRForm : Form {
     }
     /// <summary>
     /// Accepts only a drive-letter path on a fixed disk and returns it with trailing backslashes
-    /// removed, except for a drive root, so later directory comparisons match. UNC paths, forward-slash network paths and
-    /// embedded NULs are rejected before GetFullPath runs.
+    /// removed, except for a drive root, so later directory comparisons match. UNC paths,
+    /// forward-slash network paths and embedded NULs are rejected before GetFullPath runs.
     /// </summary>
     private static string LocalPath(string value) {
         if (string.IsNullOrEmpty(value) || value.StartsWith("\\\\") || value.StartsWith("//")
