@@ -2,9 +2,6 @@ using System;
 using System.IO;
 using System.Security.AccessControl;
 using System.Security.Principal;
-using System.Threading;
-using System.Web.Script.Serialization;
-using Microsoft.Win32.SafeHandles;
 
 public static class PrivateDirectories {
  public static void CheckParents(string path) {

@@ -5,7 +5,6 @@ using System.Drawing;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
@@ -18,7 +17,7 @@ public sealed class LocalOCRForm : Form {
     private readonly ProgressBar progress = new ProgressBar();
     private readonly Label status = new Label();
     private readonly CheckBox[] formats = new CheckBox[4];
-    private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+    private readonly Timer timer = new Timer();
     private readonly JavaScriptSerializer json = new JavaScriptSerializer();
     private Process process;
     private string session, job, result, expectedOutput;

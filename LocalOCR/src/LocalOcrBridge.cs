@@ -4,10 +4,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Text;
 using System.Runtime.InteropServices;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using Microsoft.Win32;
-using LegacyJavaScriptSerializer = System.Web.Script.Serialization.JavaScriptSerializer;
 
 public sealed class JobPresentation
 {

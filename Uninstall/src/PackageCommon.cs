@@ -1,4 +1,4 @@
-using System; using System.Collections.Generic; using System.IO; using System.Reflection; using System.Security.Cryptography; using System.Text; using System.Text.RegularExpressions; using System.Web.Script.Serialization;
+using System; using System.Collections.Generic; using System.IO; using System.Security.Cryptography; using System.Text; using System.Text.RegularExpressions; using System.Web.Script.Serialization;
 public sealed class PackageManifest { public string product = "LocalOCR"; public string version = "0.2.8"; public List<PackageFile> files = new List<PackageFile>(); public string shortcut; public string shortcutSha256; public string registryKey; }
 public sealed class PackageFile { public string path; public string sha256; public long bytes; }
 public static class PackageCommon {
