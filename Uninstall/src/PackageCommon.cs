@@ -15,7 +15,7 @@ public static class PackageCommon {
     if (String.IsNullOrEmpty(relative) || relative.Contains("\\") || relative.Contains(":") || relative.StartsWith("/") || !Allowed(relative)) throw new IOException("Invalid package path");
     // Each segment is checked alone so a "." or ".." part can never climb out, and a name whose
     // first dot-separated part is a reserved device name is refused, e.g. "nul.txt" or "COM1.log".
-    foreach (string q in relative.Split('/')) { string p = q; if (p == "." || p == ".." || p.Length == 0 || p.EndsWith(".") || p.EndsWith(" ")) throw new IOException("Invalid package segment"); string b = p.Split('.')[0].ToUpperInvariant(); if (b == "CON" || b == "PRN" || b == "AUX" || b == "NUL" || Regex.IsMatch(b, "^(COM|LPT)[1-9]$")) throw new IOException("Reserved package path"); }
+    foreach (string p in relative.Split('/')) { if (p == "." || p == ".." || p.Length == 0 || p.EndsWith(".") || p.EndsWith(" ")) throw new IOException("Invalid package segment"); string b = p.Split('.')[0].ToUpperInvariant(); if (b == "CON" || b == "PRN" || b == "AUX" || b == "NUL" || Regex.IsMatch(b, "^(COM|LPT)[1-9]$")) throw new IOException("Reserved package path"); }
     string f = Path.GetFullPath(Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar)));
     // The trailing separator is added before comparing so that a sibling such as
     // "C:\Apps\LocalOCR2" does not pass as inside "C:\Apps\LocalOCR".

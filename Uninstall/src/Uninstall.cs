@@ -27,12 +27,12 @@ public static class Uninstall {
         removedFiles.Add(target);
       }
       // Deletion starts only after every file has passed hash and lock checks.
-      foreach (string file in removedFiles) { string entry = file; File.Delete(entry); }
+      foreach (string file in removedFiles) File.Delete(file);
       HashSet<string> directories = new HashSet<string>();
-      foreach (string file in removedFiles) { string entry = file; string d = Path.GetDirectoryName(entry); while (d != root && d.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase)) { directories.Add(d); d = Path.GetDirectoryName(d); } }
+      foreach (string file in removedFiles) { string d = Path.GetDirectoryName(file); while (d != root && d.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase)) { directories.Add(d); d = Path.GetDirectoryName(d); } }
       // Longest paths come first so inner folders are emptied before their parents; folders that
       // still hold anything are kept.
-      foreach (string directory in directories.OrderByDescending((d) => d.Length)) { string entry = directory; if (Directory.Exists(entry) && !Directory.EnumerateFileSystemEntries(entry).Any()) Directory.Delete(entry, false); }
+      foreach (string directory in directories.OrderByDescending((d) => d.Length)) { if (Directory.Exists(directory) && !Directory.EnumerateFileSystemEntries(directory).Any()) Directory.Delete(directory, false); }
       // The test run leaves the shortcut and registry entry untouched.
       if (!test) report.AddRange(UserIntegration.Remove(root, manifest));
       File.WriteAllText(Path.Combine(root, "UNINSTALL-REPORT.txt"), "Application files removed. Documents, jobs, results, modified files, manifest and running uninstaller retained.\n" + String.Join("\n", report), PackageCommon.Utf8);
