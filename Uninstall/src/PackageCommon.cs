@@ -57,7 +57,7 @@ public static class UserIntegration {
       // already there is never claimed in the manifest.
       string shortcutPath = Path.Combine(programs, "WelneNo.lnk"); PackageCommon.PlainAncestors(shortcutPath);
         if (File.Exists(shortcutPath) || Directory.Exists(shortcutPath)) { warnings.Add("Существующий ярлык сохранён."); }
-        else { Type shell = Type.GetTypeFromProgID("WScript.Shell"); dynamic object_shell = Activator.CreateInstance(shell); dynamic link = object_shell.CreateShortcut(shortcutPath); link.TargetPath = Path.Combine(root, @".local\bin\LocalOCR.exe"); link.WorkingDirectory = root; link.Description = "Локальное распознавание документов"; link.Save(); manifest.shortcut = shortcutPath; manifest.shortcutSha256 = PackageCommon.Hash(shortcutPath); }
+        else { Type shell = Type.GetTypeFromProgID("WScript.Shell"); dynamic shellObject = Activator.CreateInstance(shell); dynamic link = shellObject.CreateShortcut(shortcutPath); link.TargetPath = Path.Combine(root, @".local\bin\LocalOCR.exe"); link.WorkingDirectory = root; link.Description = "Локальное распознавание документов"; link.Save(); manifest.shortcut = shortcutPath; manifest.shortcutSha256 = PackageCommon.Hash(shortcutPath); }
       } catch (Exception) { warnings.Add("Не удалось создать ярлык."); }
     }
     if (register) {

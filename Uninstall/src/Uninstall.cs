@@ -23,7 +23,7 @@ public static class Uninstall {
         if (PackageCommon.Hash(target) != item.sha256) { report.Add(item.path); continue; }
         // Opening with no sharing fails if another process holds the file, so the exception stops
         // everything before any file is deleted.
-        using (FileStream lock_probe = new FileStream(target, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
+        using (FileStream lockProbe = new FileStream(target, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
         removedFiles.Add(target);
       }
       // Deletion starts only after every file has passed hash and lock checks.
