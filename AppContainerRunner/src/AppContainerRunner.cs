@@ -366,7 +366,7 @@ public static class AppContainerRunner
             // writer reports a failure, then waits up to 10 seconds for it to exit.
             while (WaitForSingleObject(pi.Process, 1000) == 258)
             {
-                if (quota.Failure != null || ++seconds >= 3600) { TerminateProcess(pi.Process, quota.Failure != null ? (uint)126 : (uint)124); WaitForSingleObject(pi.Process, 10000); break; }
+                if (quota.Failure != null || ++seconds >= 3600) { TerminateProcess(pi.Process, quota.Failure != null ? 126u : 124u); WaitForSingleObject(pi.Process, 10000); break; }
             }
             // Finish runs only after the worker has exited or been killed. The receipt is written
             // even when a failure occurred, without a byte-order mark.
